@@ -15,17 +15,17 @@ internal class AppLauncher
     {
         try
         {
-            string roamingData = Path.Combine(
+            string appDataDir = Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                 "IPTV2026",
                 "melvazo"
             );
-            string runtimeDir = Path.Combine(roamingData, "runtime-85e768718c83d463");
+            string runtimeDir = Path.Combine(appDataDir, "runtime-85e768718c83d463");
             string readyMarker = Path.Combine(runtimeDir, ".bundle-ready");
 
             if (!File.Exists(readyMarker))
             {
-                Directory.CreateDirectory(roamingData);
+                Directory.CreateDirectory(appDataDir);
                 string temporaryDir = runtimeDir + ".tmp-" + Guid.NewGuid().ToString("N");
                 Directory.CreateDirectory(temporaryDir);
 
@@ -78,14 +78,14 @@ internal class AppLauncher
 
             try
             {
-                string stableApp = Path.Combine(roamingData, "MelvaZo-IPTV.exe");
+                string stableLauncher = Path.Combine(appDataDir, "MelvaZo-IPTV.exe");
                 string originalLauncher = Assembly.GetExecutingAssembly().Location;
                 if (!string.Equals(
                     Path.GetFullPath(originalLauncher),
-                    Path.GetFullPath(stableApp),
+                    Path.GetFullPath(stableLauncher),
                     StringComparison.OrdinalIgnoreCase))
                 {
-                    File.Copy(originalLauncher, stableApp, true);
+                    File.Copy(originalLauncher, stableLauncher, true);
                 }
 
                 string shortcut = Path.Combine(
@@ -100,10 +100,10 @@ internal class AppLauncher
                         BindingFlags.InvokeMethod, null, shell, new object[] { shortcut });
                     Type linkType = link.GetType();
                     linkType.InvokeMember("TargetPath", BindingFlags.SetProperty,
-                        null, link, new object[] { stableApp });
+                        null, link, new object[] { stableLauncher });
                     linkType.InvokeMember("WorkingDirectory",
                         BindingFlags.SetProperty, null, link,
-                        new object[] { roamingData });
+                        new object[] { appDataDir });
                     linkType.InvokeMember("IconLocation",
                         BindingFlags.SetProperty, null, link,
                         new object[] { executable + ",0" });
